@@ -1,4 +1,5 @@
 using EmailSenderService.Models;
+using MailKit;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using MESF.Core.API.Models;
@@ -9,6 +10,7 @@ using sib_api_v3_sdk.Api;
 using sib_api_v3_sdk.Client;
 using sib_api_v3_sdk.Model;
 using System.IO;
+using Parameter = MESF.Core.API.Models.Parameter;
 
 namespace EmailSenderService.Helpers;
 
