@@ -10,8 +10,8 @@ if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
 fi
 
 version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
-pg_lsclusters -h | grep -q "^$version main" || pg_createcluster "$version" main
-pg_lsclusters -h | grep -q "^$version main .* online" || pg_ctlcluster "$version" main start
+pg_lsclusters -h | grep "^$version main" >/dev/null || pg_createcluster "$version" main
+pg_lsclusters -h | grep "^$version main .* online" >/dev/null || pg_ctlcluster "$version" main start
 
 sql() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -qtAc "$1"; }
 [ "$(sql "SELECT 1 FROM pg_roles WHERE rolname = 'mes'")" = 1 ] || sql "CREATE ROLE mes LOGIN PASSWORD 'mes'"

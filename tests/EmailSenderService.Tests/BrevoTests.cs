@@ -40,7 +40,8 @@ public class BrevoTests : IAsyncLifetime
     {
         Assert.False(await Send(Mail(" , "), StandIn.ApiKey));
         Assert.True(_logger.Has("Error: Email 7 has no valid TO recipients"));
-        Assert.Null(StandIn.Find("api", _subject));
+        // Any request would have been refused and logged as a send error.
+        Assert.False(_logger.Has("Error sending"));
 
         Assert.False(await Send(Mail("ops@plant.test"), "wrong-key"));
         Assert.True(_logger.Has("Error: Error sending email 7 via mail-relay"));

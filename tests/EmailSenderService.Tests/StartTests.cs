@@ -4,13 +4,10 @@ using Microsoft.Extensions.Configuration;
 
 namespace EmailSenderService.Tests;
 
-public class StartTests : IAsyncLifetime
+public class StartTests
 {
     private static readonly string ServicePath = typeof(StartTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                                                                    .Single(a => a.Key == "ServicePath").Value!;
-
-    public Task InitializeAsync() => StandIn.StartAsync();
-    public Task DisposeAsync() => Task.CompletedTask;
 
     [Fact]
     public async Task Start_ReadsItsSettingsFiles_AndLogsVersionIntervalAndChannel_ToConsoleAndFile()
