@@ -4,11 +4,11 @@ namespace sib_api_v3_sdk.Model;
 
 public class SendSmtpEmail(SendSmtpEmailSender sender,
                            List<SendSmtpEmailTo> to,
-                           List<SendSmtpEmailBcc>? bcc = null,
-                           List<SendSmtpEmailCc>? cc = null,
-                           string? htmlContent = null,
-                           string? textContent = null,
-                           string? subject = null)
+                           List<SendSmtpEmailBcc>? bcc,
+                           List<SendSmtpEmailCc>? cc,
+                           string? htmlContent,
+                           string? textContent,
+                           string? subject)
 {
     public SendSmtpEmailSender Sender { get; } = sender;
     public List<SendSmtpEmailTo> To { get; } = to;
