@@ -20,15 +20,13 @@ internal static class Queue
     public static void Clear() => Execute("TRUNCATE SYSTEM.EmailQueue", _ => { });
 
     /// <summary>Adds a mail; sendOffsetHours null leaves SendTime NULL.</summary>
-    public static int Add(string subject, string to = "ops@plant.test", int? sendOffsetHours = null, int retries = 0,
-                          bool sent = false) =>
+    public static int Add(string subject, int? sendOffsetHours = null, int retries = 0, bool sent = false) =>
         (int)Execute("""
                      INSERT INTO SYSTEM.EmailQueue (SenderName, RecipientsTO, RecipientsBCC, Subject, Body, SendTime, SentAt, Retries)
-                     VALUES ('Line 3', @to, 'audit@plant.test', @subject, '<p>Batch done</p>',
+                     VALUES ('Line 3', 'ops@plant.test', 'audit@plant.test', @subject, '<p>Batch done</p>',
                              LOCALTIMESTAMP + @offset * interval '1 hour', CASE WHEN @sent THEN LOCALTIMESTAMP END, @retries)
                      RETURNING EmailId
                      """, p => {
-            p.AddWithValue("to", to);
             p.AddWithValue("subject", subject);
             p.AddWithValue("offset", NpgsqlTypes.NpgsqlDbType.Integer, (object?)sendOffsetHours ?? DBNull.Value);
             p.AddWithValue("sent", sent);
