@@ -11,7 +11,13 @@ fi
 
 version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
 pg_lsclusters -h | grep "^$version main" >/dev/null || pg_createcluster "$version" main
-pg_lsclusters -h | grep "^$version main .* online" >/dev/null || pg_ctlcluster "$version" main start
+if ! pg_lsclusters -h | grep "^$version main .* online" >/dev/null; then
+  # A socket lock left by a server that no longer runs stops the start when its PID has been reused.
+  for lock in /var/run/postgresql/.s.PGSQL.*.lock; do
+    [ "$(ps -o comm= -p "$(head -n 1 "$lock" 2>/dev/null)" 2>/dev/null)" = postgres ] || rm -f "$lock"
+  done
+  pg_ctlcluster "$version" main start
+fi
 
 sql() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -qtAc "$1"; }
 [ "$(sql "SELECT 1 FROM pg_roles WHERE rolname = 'mes'")" = 1 ] || sql "CREATE ROLE mes LOGIN PASSWORD 'mes'"
