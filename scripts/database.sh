@@ -12,9 +12,10 @@ fi
 version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
 pg_lsclusters -h | grep "^$version main" >/dev/null || pg_createcluster "$version" main
 if ! pg_lsclusters -h | grep "^$version main .* online" >/dev/null; then
-  # A socket lock left by a server that no longer runs stops the start when its PID has been reused.
+  # A socket lock left by a server that no longer runs stops the start when its PID has been reused or
+  # is a killed server not yet reaped; as pg_ctlcluster does, a server runs when its command line names postgres.
   for lock in /var/run/postgresql/.s.PGSQL.*.lock; do
-    [ "$(ps -o comm= -p "$(head -n 1 "$lock" 2>/dev/null)" 2>/dev/null)" = postgres ] || rm -f "$lock"
+    grep -qa postgres "/proc/$(head -n 1 "$lock" 2>/dev/null)/cmdline" 2>/dev/null || rm -f "$lock"
   done
   pg_ctlcluster "$version" main start
 fi
