@@ -13,9 +13,13 @@ class Program
         // The worker rereads most settings every cycle, so with reloadOnChange edits here take
         // effect without a restart. The check interval is the exception because it is read once.
         builder.Configuration.AddJsonFile("appsettings.json", optional: false, reloadOnChange: true);
-        // Added after the base file, so any key it sets overrides the same key in
-        // appsettings.json.
-        builder.Configuration.AddJsonFile("appsettings.Development.json", optional: true);
+        // Added after the base file in the Development environment, so any key it sets overrides
+        // the same key in appsettings.json.
+        if (builder.Environment.IsDevelopment())
+            builder.Configuration.AddJsonFile("appsettings.Development.json", optional: true);
+        // Added again after the files, so environment variables and the command line still
+        // override them.
+        builder.Configuration.AddEnvironmentVariables().AddCommandLine(args);
 
         var lokiUrl = builder.Configuration["Serilog:LokiUrl"] ?? "http://localhost:3100";
 

@@ -10,7 +10,7 @@ public class StartTests
                                                                    .Single(a => a.Key == "ServicePath").Value!;
 
     [Fact]
-    public async Task Start_ReadsItsSettingsFiles_AndLogsVersionIntervalAndChannel_ToConsoleAndFile()
+    public async Task Start_ReadsItsSettingsFilesThenTheEnvironment_AndLogsVersionIntervalAndChannel_ToConsoleAndFile()
     {
         Queue.Clear();
         var folder = Directory.CreateTempSubdirectory("service").FullName;
@@ -25,12 +25,12 @@ public class StartTests
             }
             """);
         File.WriteAllText(Path.Combine(folder, "appsettings.Development.json"),
-                          """{ "EmailSenderService": { "WorkerSettings": { "CheckIntervalSeconds": 7 } } }""");
+                          """{ "EmailSenderService": { "WorkerSettings": { "CheckIntervalSeconds": 7 } }, "Serilog": { "LogPath": "logs/development-.txt" } }""");
 
         var start = new ProcessStartInfo("dotnet", [ServicePath]) {
             WorkingDirectory = folder, RedirectStandardOutput = true
         };
-        // The settings files win over the environment.
+        // The environment wins over the settings files, and the Development file applies only in Development.
         start.Environment["EmailSenderService__WorkerSettings__CheckIntervalSeconds"] = "99";
 
         var lines = new List<string>();
@@ -46,9 +46,9 @@ public class StartTests
         }
 
         Assert.Contains(lines, line => line.Contains("INF] EmailSenderService v1.0.0") && line.EndsWith(" starting..."));
-        Assert.Contains(lines, line => line.EndsWith("INF] EmailSenderService started. Check interval: 7 seconds"));
+        Assert.Contains(lines, line => line.EndsWith("INF] EmailSenderService started. Check interval: 99 seconds"));
         Assert.Contains(lines, line => line.EndsWith($"INF] Sending emails through mail-relay {StandIn.Url}"));
         var logFile = Assert.Single(Directory.GetFiles(Path.Combine(folder, "logs"), "service-*.txt"));
-        Assert.Contains("Check interval: 7 seconds", File.ReadAllText(logFile));
+        Assert.Contains("Check interval: 99 seconds", File.ReadAllText(logFile));
     }
 }
