@@ -58,28 +58,27 @@ public static class EmailSenderHelper
                     // Null rows are skipped rather than failing the batch.
                     if (row == null)
                         continue;
-                    var dict = row;
 
                     // Only SendTime and SentAt tolerate DBNull. A DBNull in EmailId, CreatedAt or
                     // Retries makes Convert throw. A DBNull text column yields an empty string,
                     // not null, because DBNull.ToString() returns empty.
                     emails.Add(new EmailQueueItem {
-                                                      EmailId      = Convert.ToInt32(dict["EmailId"]),
-                                                      SenderName   = dict["SenderName"]?.ToString() ?? string.Empty,
-                                                      RecipientsTO = dict["RecipientsTO"]?.ToString() ?? string.Empty,
-                                                      RecipientsCC = dict["RecipientsCC"]?.ToString(),
-                                                      RecipientsBCC = dict["RecipientsBCC"]?.ToString(),
-                                                      Subject = dict["Subject"]?.ToString() ?? string.Empty,
-                                                      Body    = dict["Body"]?.ToString() ?? string.Empty,
-                                                      SendTime = dict["SendTime"] != DBNull.Value
-                                                                     ? Convert.ToDateTime(dict["SendTime"])
+                                                      EmailId      = Convert.ToInt32(row["EmailId"]),
+                                                      SenderName   = row["SenderName"]?.ToString() ?? string.Empty,
+                                                      RecipientsTO = row["RecipientsTO"]?.ToString() ?? string.Empty,
+                                                      RecipientsCC = row["RecipientsCC"]?.ToString(),
+                                                      RecipientsBCC = row["RecipientsBCC"]?.ToString(),
+                                                      Subject = row["Subject"]?.ToString() ?? string.Empty,
+                                                      Body    = row["Body"]?.ToString() ?? string.Empty,
+                                                      SendTime = row["SendTime"] != DBNull.Value
+                                                                     ? Convert.ToDateTime(row["SendTime"])
                                                                      : DateTime.MinValue,
-                                                      CreatedAt = Convert.ToDateTime(dict["CreatedAt"]),
-                                                      CreatedBy = dict["CreatedBy"]?.ToString(),
-                                                      SentAt = dict["SentAt"] != DBNull.Value
-                                                                   ? Convert.ToDateTime(dict["SentAt"])
+                                                      CreatedAt = Convert.ToDateTime(row["CreatedAt"]),
+                                                      CreatedBy = row["CreatedBy"]?.ToString(),
+                                                      SentAt = row["SentAt"] != DBNull.Value
+                                                                   ? Convert.ToDateTime(row["SentAt"])
                                                                    : null,
-                                                      Retries = Convert.ToInt32(dict["Retries"])
+                                                      Retries = Convert.ToInt32(row["Retries"])
                                                   });
                 }
             }
